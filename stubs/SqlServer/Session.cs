@@ -42,7 +42,6 @@ namespace SqlServerStub
                     if (type == 0x12) PreLogin();
                     else if (type == 0x10) { if (!Login(msg)) break; }
                     else if (type == 0x01) Batch(Utf16.GetString(msg, BitConverter.ToInt32(msg, 0), msg.Length - BitConverter.ToInt32(msg, 0)));
-                    else if (type == 0x06) Done(0x20, 0, 0);
                     else { Error(new SqlError(40000, 16, "Only SQL batches are served here.")); Done(0x02, 0, 0); }
                     Flush();
                 }
