@@ -116,7 +116,7 @@ namespace Symebex.Tests
             Assert.Contains("\"F_Name\":\"کلینیک \\\"نور\\\"\",\"F_Type\":2,\"F_BirthDate\":null,\"F_Balance\":-320.75", customers[2]);
             Assert.Contains("\"F_BirthDate\":\"2001-07-15T17:45:10\"", customers[3]);
             Assert.Equal(16, File.ReadAllBytes(Path.Combine(outDir, "blobs/T_Customers/1_F_Photo.bin")).Length);
-            Assert.Contains("\"F_Discount\":0.1}", File.ReadAllLines(Path.Combine(outDir, "T_Services.ndjson"))[1]);
+            Assert.Contains("\"F_Discount\":0.1,\"F_RowGuid\":\"0b1e2c3d-4a5b-4c6d-8e7f-90a1b2c3d4e5\"}", File.ReadAllLines(Path.Combine(outDir, "T_Services.ndjson"))[1]);
             Assert.False(File.Exists(Path.Combine(outDir, "NoSuchTable.ndjson")));
         }
 

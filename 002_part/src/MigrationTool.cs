@@ -71,7 +71,7 @@ internal static class MigrationTool
     static string ConnStr(string server, string db, string user, string pass)
     {
         var b = new SqlConnectionStringBuilder();
-        b.DataSource = server;                 // named pipes etc. passed through
+        b.DataSource = server ?? @".\" + DbName;   // named pipes etc. passed through; none given = the local SymeBex instance
         b.InitialCatalog = db;
         b.ConnectTimeout = 8;
         b.ApplicationName = "SymeBex legacy import";
@@ -408,6 +408,8 @@ internal static class MigrationTool
         // the value.
         if (v is double) { double d = (double)v; b.Append(double.IsNaN(d) || double.IsInfinity(d) ? "null" : d.ToString("R", CultureInfo.InvariantCulture)); return; }
         if (v is float) { float f = (float)v; b.Append(float.IsNaN(f) || float.IsInfinity(f) ? "null" : f.ToString("R", CultureInfo.InvariantCulture)); return; }
+        // Guids, times and offset dates are formattable but are not numbers, so they are quoted.
+        if (v is Guid || v is TimeSpan || v is DateTimeOffset) { b.Append(Esc(((IFormattable)v).ToString(null, CultureInfo.InvariantCulture))); return; }
         // Remaining numbers and other formattable values use the invariant culture so the decimal
         // separator is always a dot.
         if (v is IFormattable) { b.Append(((IFormattable)v).ToString(null, CultureInfo.InvariantCulture)); return; }
@@ -424,6 +426,11 @@ internal static class MigrationTool
         var enc = new UTF8Encoding(false);
         using (var c = Open(server, db, user, pass))
         {
+            // Without --tables every table of the database is exported.
+            if (want.Length == 0)
+                using (var cmd = new SqlCommand("SELECT name FROM sys.tables", c))
+                using (var r = cmd.ExecuteReader())
+                { var all = new List<string>(); while (r.Read()) all.Add(r.GetString(0)); want = all.ToArray(); }
             int ti = 0;
             foreach (var table in want)
             {

@@ -66,7 +66,7 @@ namespace SqlServerStub
             return db;
         }
 
-        /// <summary>A column of nvarchar, int, bigint, bit, datetime, decimal(p,s), float or varbinary.</summary>
+        /// <summary>A column of nvarchar, int, bigint, bit, datetime, decimal(p,s), float, varbinary or uniqueidentifier.</summary>
         public static Column NewColumn(string name, string type)
         {
             Column c = new Column { Name = name, Type = type };
@@ -75,7 +75,7 @@ namespace SqlServerStub
                 c.Type = "decimal";
                 c.Scale = byte.Parse(type.Substring(type.IndexOf(',') + 1).TrimEnd(')'), CultureInfo.InvariantCulture);
             }
-            else if (Array.IndexOf(new[] { "nvarchar", "int", "bigint", "bit", "datetime", "float", "varbinary" }, type) < 0)
+            else if (Array.IndexOf(new[] { "nvarchar", "int", "bigint", "bit", "datetime", "float", "varbinary", "uniqueidentifier" }, type) < 0)
                 throw new InvalidDataException("type " + type);
             return c;
         }
@@ -92,6 +92,7 @@ namespace SqlServerStub
                 case "datetime": return DateTime.ParseExact(v, "yyyy-MM-dd HH:mm:ss.fff", inv);
                 case "decimal": return decimal.Parse(v, inv);
                 case "float": return double.Parse(v, inv);
+                case "uniqueidentifier": return Guid.Parse(v);
                 case "varbinary":
                     byte[] b = new byte[v.Length / 2];
                     for (int i = 0; i < b.Length; i++) b[i] = Convert.ToByte(v.Substring(2 * i, 2), 16);

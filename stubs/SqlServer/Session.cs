@@ -222,6 +222,8 @@ namespace SqlServerStub
                 Restore(Unbracket(m.Groups[1].Value), Unquote(m.Groups[2].Value), m.Groups[3].Value);
             else if (M(sql, @"SELECT t\.name, SUM\(p\.rows\) FROM sys\.tables t JOIN sys\.partitions p ON p\.object_id=t\.object_id AND p\.index_id IN \(0,1\) GROUP BY t\.name").Success)
                 Select(new[] { Col("name", "nvarchar"), Col("", "bigint") }, Current.Tables.Select(t => new object[] { t.Name, (long)t.Rows.Count }));
+            else if (M(sql, @"SELECT name FROM sys\.tables").Success)
+                Select(new[] { Col("name", "nvarchar") }, Current.Tables.Select(t => new object[] { t.Name }));
             else if ((m = M(sql, @"SELECT (\w+), COUNT\(\*\) FROM (\w+) GROUP BY \1")).Success)
             {
                 Table t = TableOf(m.Groups[2].Value);
@@ -303,6 +305,7 @@ namespace SqlServerStub
                     case "bit": B(0x68); B(1); break;
                     case "datetime": B(0x6F); B(8); break;
                     case "float": B(0x6D); B(8); break;
+                    case "uniqueidentifier": B(0x24); B(16); break;
                     case "decimal": B(0x6A); B(17); B(38); B(c.Scale); break;
                 }
                 BVarchar(c.Name);
@@ -333,6 +336,7 @@ namespace SqlServerStub
                 case "bigint": B(8); I64((long)v); break;
                 case "bit": B(1); B((bool)v ? 1 : 0); break;
                 case "float": B(8); Bytes(BitConverter.GetBytes((double)v)); break;
+                case "uniqueidentifier": B(16); Bytes(((Guid)v).ToByteArray()); break;
                 case "datetime":
                     // Days since 1900-01-01, then the time of day in 1/300 seconds.
                     DateTime t = (DateTime)v;
