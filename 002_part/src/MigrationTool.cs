@@ -71,7 +71,8 @@ internal static class MigrationTool
     static string ConnStr(string server, string db, string user, string pass)
     {
         var b = new SqlConnectionStringBuilder();
-        b.DataSource = server ?? @".\" + DbName;   // named pipes etc. passed through; none given = the local SymeBex instance
+        // Named pipes etc. are passed through; with no server given, the local SymeBex instance.
+        b.DataSource = server ?? @".\" + DbName;
         b.InitialCatalog = db;
         b.ConnectTimeout = 8;
         b.ApplicationName = "SymeBex legacy import";
@@ -409,7 +410,7 @@ internal static class MigrationTool
         if (v is double) { double d = (double)v; b.Append(double.IsNaN(d) || double.IsInfinity(d) ? "null" : d.ToString("R", CultureInfo.InvariantCulture)); return; }
         if (v is float) { float f = (float)v; b.Append(float.IsNaN(f) || float.IsInfinity(f) ? "null" : f.ToString("R", CultureInfo.InvariantCulture)); return; }
         // Guids, times and offset dates are formattable but are not numbers, so they are quoted.
-        if (v is Guid || v is TimeSpan || v is DateTimeOffset) { b.Append(Esc(((IFormattable)v).ToString(null, CultureInfo.InvariantCulture))); return; }
+        if (v is Guid || v is TimeSpan || v is DateTimeOffset) { b.Append(Esc(Convert.ToString(v, CultureInfo.InvariantCulture))); return; }
         // Remaining numbers and other formattable values use the invariant culture so the decimal
         // separator is always a dot.
         if (v is IFormattable) { b.Append(((IFormattable)v).ToString(null, CultureInfo.InvariantCulture)); return; }
