@@ -19,7 +19,7 @@ namespace Symebex.Tests
         {
             string exe = Path.Combine(dir, "Symebex-portable.exe");
             string[] lines;
-            Assert.Equal(0, Proc.Run("bash", Path.Combine(Proc.Repo, "001_SymebexLauncher/pack.sh") + " " + Launcher + " " +
+            Assert.Equal(0, Proc.Run("bash", Path.Combine(Proc.Repo, "SymebexLauncher/pack.sh") + " " + Launcher + " " +
                                              Path.Combine(Proc.Repo, "stubs/app") + " " + exe, out lines));
             return exe;
         }

@@ -18,7 +18,7 @@ namespace Symebex.Tests
             get
             {
                 string d = Bin;
-                while (!Directory.Exists(Path.Combine(d, "001_SymebexLauncher"))) d = Path.GetDirectoryName(d.TrimEnd('/'));
+                while (!Directory.Exists(Path.Combine(d, "SymebexLauncher"))) d = Path.GetDirectoryName(d.TrimEnd('/'));
                 return d;
             }
         }

@@ -1,6 +1,6 @@
 // Stand-in for SQL Server (the real server is not on these machines): a plain TDS 7.4 server on
 // 127.0.0.1 without TLS, holding its databases in memory and answering only the statements that
-// QualaRa (002_part) sends. Databases come from its own plain-text backup files.
+// QualaRa sends. Databases come from its own plain-text backup files.
 //
 //   mono SqlServer.exe --port N --password P [--data DIR] [--backup-dir DIR] [--attach NAME=FILE]...
 //
