@@ -106,10 +106,10 @@ namespace SymebexLauncher
             if (Lang == "en") return t;
             // Both digit sets are ten consecutive code points starting at zero, so zero's code
             // plus the digit value gives each digit.
-            char map = (Lang == "fa") ? '۰' : '٠';
+            char zero = (Lang == "fa") ? '۰' : '٠';
             StringBuilder sb = new StringBuilder(t.Length);
             foreach (char c in t)
-                sb.Append((c >= '0' && c <= '9') ? (char)(map + (c - '0')) : c);
+                sb.Append((c >= '0' && c <= '9') ? (char)(zero + (c - '0')) : c);
             return sb.ToString();
         }
 
@@ -129,9 +129,9 @@ namespace SymebexLauncher
             // From 1 GiB up, sizes show one decimal with the locale's separator, so 1610612736
             // gives "1.5 GB". Below that, MB is rounded up, so 1 byte shows 1 MB and 0 shows 0 MB.
             if (bytes >= 1024L * 1024 * 1024)
-                s = ((double)bytes / (1024.0 * 1024 * 1024)).ToString("0.0", CultureInfo.InvariantCulture).Replace(".", dec) + " " + gb;
+                s = (bytes / (1024.0 * 1024 * 1024)).ToString("0.0", CultureInfo.InvariantCulture).Replace(".", dec) + " " + gb;
             else
-                s = ((long)Math.Ceiling((double)bytes / (1024.0 * 1024))).ToString(CultureInfo.InvariantCulture) + " " + mb;
+                s = ((long)Math.Ceiling(bytes / (1024.0 * 1024))).ToString(CultureInfo.InvariantCulture) + " " + mb;
             return Digits(s);
         }
     }
@@ -238,7 +238,7 @@ namespace SymebexLauncher
             List<string> kb = new List<string>();
             try
             {
-                foreach (System.Windows.Forms.InputLanguage l in System.Windows.Forms.InputLanguage.InstalledInputLanguages)
+                foreach (InputLanguage l in InputLanguage.InstalledInputLanguages)
                 {
                     try { if (!string.IsNullOrEmpty(l.Culture.Name)) kb.Add(l.Culture.Name); }
                     catch { }

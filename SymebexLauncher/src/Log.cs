@@ -82,7 +82,7 @@ namespace SymebexLauncher
                 byte[] tail = new byte[56];
                 // The trailer is the last 56 bytes: an 8-byte ASCII magic at 0, then six Int64
                 // values at 8, 16, 24, 32, 40 and 48, read by BitConverter in machine byte order.
-                fs.Seek(-56, SeekOrigin.End);
+                fs.Seek(-tail.Length, SeekOrigin.End);
                 ReadFully(fs, tail, tail.Length);
                 if (Encoding.ASCII.GetString(tail, 0, 8) != Magic) throw new LauncherException("PAYLOAD");
                 long fixedOff = BitConverter.ToInt64(tail, 8);
@@ -138,7 +138,7 @@ namespace SymebexLauncher
                 {
                     // Each read is at most min(64 KB, left), so it never reads past the archive.
                     // For example, SzLen 150000 gives reads of 65536, 65536 and 18928.
-                    int r = src.Read(buf, 0, (int)Math.Min((long)buf.Length, left));
+                    int r = src.Read(buf, 0, (int)Math.Min(buf.Length, left));
                     if (r <= 0) throw new LauncherException("PAYLOAD");
                     dst.Write(buf, 0, r);
                     left -= r;
@@ -172,11 +172,11 @@ namespace SymebexLauncher
 
             string[] lines = Encoding.UTF8.GetString(raw).Split('\n');
             bool body = false;
-            foreach (string line0 in lines)
+            foreach (string rawLine in lines)
             {
                 // Both LF and CRLF line endings are accepted. Blank lines are skipped in both
                 // sections.
-                string line = line0.TrimEnd('\r');
+                string line = rawLine.TrimEnd('\r');
                 if (line.Length == 0) continue;
                 if (!body)
                 {
