@@ -21,7 +21,7 @@ internal static class MigrationTool
 {
     const string DbName = "SymeBex";
     static StreamWriter Out;
-    static Dictionary<string, string> A = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+    static Dictionary<string, string> Options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
     // ---------- JSON ----------
     static string Esc(string s)
@@ -65,7 +65,7 @@ internal static class MigrationTool
         Emit("{\"type\":\"error\",\"code\":" + Esc(code) + ",\"message\":" + Esc(msg) + "}");
     }
 
-    static string Arg(string k, string d) { string v; return A.TryGetValue(k, out v) ? v : d; }
+    static string Arg(string k, string d) { string v; return Options.TryGetValue(k, out v) ? v : d; }
 
     // ---------- SQL Server helpers ----------
     static string ConnStr(string server, string db, string user, string pass)
@@ -530,7 +530,7 @@ internal static class MigrationTool
             // A flag followed by another flag or by nothing gets the value "1", so presence checks
             // such as --localdb work; a later repeat of a key overwrites an earlier one.
             string val = (i + 1 < args.Length && !args[i + 1].StartsWith("--")) ? args[++i] : "1";
-            A[key] = val;
+            Options[key] = val;
         }
         try
         {
